@@ -32,10 +32,11 @@ namespace RoR2
 
         public static string Token(Type state) => "COMMANDO_" + state.Name.ToUpperInvariant() + "_DESCRIPTION";
 
-        /// <summary>Starts a run with the server active.</summary>
+        /// <summary>Starts a run with the server active, starting the server first when it is not.</summary>
         public static Run StartRun(bool singlePlayer = false)
         {
-            NetworkServer.active = true; RoR2Application.isInSinglePlayer = singlePlayer;
+            RoR2Application.isInSinglePlayer = singlePlayer;
+            if (!NetworkServer.active) { NetworkServer.active = true; Networking.NetworkManagerSystem.onStartServerGlobal?.Invoke(); }
             return new GameObject("Run").AddComponent<Run>();
         }
 

@@ -68,7 +68,7 @@ namespace UnityEngine.Networking
         public static bool SendToAll(short msgType, MessageBase msg)
         {
             var writer = new NetworkWriter(); msg.Serialize(writer); byte[] bytes = writer.ToArray();
-            foreach (NetworkClient client in NetworkClient.allClients) client.inbox.Enqueue(new KeyValuePair<short, byte[]>(msgType, bytes));
+            foreach (NetworkClient client in NetworkClient.allClients) client.pending.Enqueue(new KeyValuePair<short, byte[]>(msgType, bytes));
             return true;
         }
         /// <summary>Stand-in only: hands a message from a client connection to the server's handler.</summary>
@@ -83,7 +83,9 @@ namespace UnityEngine.Networking
         public static List<NetworkClient> allClients { get; } = new List<NetworkClient>();
         public Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
         public NetworkConnection connection { get; } = new NetworkConnection();
-        internal readonly Queue<KeyValuePair<short, byte[]>> inbox = new Queue<KeyValuePair<short, byte[]>>();
+        /// <summary>Stand-in only: what the server sent that the host has not delivered yet.</summary>
+        public Queue<KeyValuePair<short, byte[]>> pending { get; } = new Queue<KeyValuePair<short, byte[]>>();
+        public NetworkClient() { allClients.Add(this); }
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
         public void UnregisterHandler(short msgType) => handlers.Remove(msgType);
         /// <summary>Stand-in only: delivers what the server sent, through this client's server connection.</summary>
@@ -92,9 +94,9 @@ namespace UnityEngine.Networking
         public int DeliverPending(NetworkConnection from)
         {
             int count = 0;
-            while (inbox.Count > 0)
+            while (pending.Count > 0)
             {
-                var message = inbox.Dequeue(); count++;
+                var message = pending.Dequeue(); count++;
                 if (handlers.TryGetValue(message.Key, out var handler)) handler(new NetworkMessage { conn = from, reader = new NetworkReader(message.Value) });
             }
             return count;

@@ -81,13 +81,13 @@ namespace ThreeChoiceChests
             return reward;
         }
 
-        /// <summary>Opens the reward on a picker: binds it, lets the panel create its buttons, and collects each candidate's text.</summary>
+        /// <summary>Opens the reward on a picker: binds it (on the server), lets the panel create its buttons, and collects each candidate's text.</summary>
         public static string[] Open(ChoiceSnapshot reward, PickupPickerController picker)
         {
             var binding = new ChoiceBinding { Reward = reward, Picker = picker, PickerNetId = picker.netId.Value, DisplayNumber = ++displayNumber };
             bindings.RemoveAll(b => b.Picker == picker || b.Reward == reward);
             bindings.Add(binding);
-            PickerBound?.Invoke(binding);
+            if (UnityEngine.Networking.NetworkServer.active) PickerBound?.Invoke(binding);
             picker.SetOptions(reward.Candidates.Select(c => new PickupPickerController.Option { pickup = c.Pickup, available = c.Available }).ToArray());
             return reward.Candidates.Select(c => Describe(binding, c)).ToArray();
         }

@@ -48,7 +48,8 @@ namespace ADAPPrototype.Tests
         public void Dispose()
         {
             foreach (var c in UnityEngine.Object.FindObjectsOfType<UnityEngine.Component>(true)) UnityEngine.Object.Destroy(c.gameObject);
-            NetworkServer.active = false; RoR2Application.isInSinglePlayer = false; Language.currentLanguageName = "en";
+            NetworkServer.active = false; NetworkServer.handlers.Clear(); NetworkClient.allClients.Clear();
+            RoR2Application.isInSinglePlayer = false; Language.currentLanguageName = "en";
             Console.SetOut(console);
         }
     }
