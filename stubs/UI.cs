@@ -41,8 +41,9 @@ namespace RoR2.UI
 
     public class TooltipProvider : MonoBehaviour
     {
-        public string overrideBodyText, bodyText;
+        public string overrideBodyText, bodyToken;
         public bool disableBodyRichText;
+        public string bodyText => Language.GetString(bodyToken);
     }
 
     public class TooltipController : MonoBehaviour
@@ -58,7 +59,7 @@ namespace RoR2.UI
         public GenericSkill targetSkill;
         public TooltipProvider tooltipProvider;
         void LateUpdate() => HookChain<On.RoR2.UI.SkillIcon.hook_LateUpdate>.Wrap<On.RoR2.UI.SkillIcon.orig_LateUpdate>(
-            self => { if (self.tooltipProvider && self.targetSkill && self.targetSkill.skillDef) self.tooltipProvider.bodyText = Language.GetString(self.targetSkill.skillDef.skillDescriptionToken); },
+            self => { if (self.tooltipProvider && self.targetSkill && self.targetSkill.skillDef) self.tooltipProvider.bodyToken = self.targetSkill.skillDef.skillDescriptionToken; },
             (hook, orig) => self => hook(orig, self))(this);
     }
 

@@ -45,7 +45,7 @@ namespace UnityEngine
         {
             if (activeSelf == value) return;
             activeSelf = value;
-            foreach (Behaviour b in transform.Self().OfType<Behaviour>()) b.Toggle();
+            foreach (Behaviour b in transform.Self().OfType<Behaviour>().ToArray()) b.Toggle();
         }
         internal override void OnDestroyed()
         {
@@ -111,7 +111,7 @@ namespace UnityEngine
         {
             if (parent) parent.children.Remove(this);
             parent = value; if (value) value.children.Add(this);
-            foreach (Behaviour b in Self().OfType<Behaviour>()) b.Toggle();
+            foreach (Behaviour b in Self().OfType<Behaviour>().ToArray()) b.Toggle();
         }
         public int GetSiblingIndex() => parent ? parent.children.IndexOf(this) : 0;
         public void SetAsLastSibling() { if (parent) { parent.children.Remove(this); parent.children.Add(this); } }

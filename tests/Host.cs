@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using UnityEngine;
 using BepInEx;
 using BepInEx.Bootstrap;
 using EntityStates;
@@ -43,6 +44,22 @@ namespace ADAPPrototype.Tests
             Target.hits.Clear();
             (body ?? Commando).GetComponent<EntityStateMachine>().SetState(state);
             return Target.hits.ToArray();
+        }
+
+        public const float Base = 12f * 1.02f;
+        /// <summary>Picks chest candidates until the Commando has gained both AD and AP; returns the AD and AP values at level 3.</summary>
+        public (float ad, float ap) Grow()
+        {
+            var picker = new GameObject("Picker").AddComponent<PickupPickerController>();
+            for (int n = 0; n < 100; n++)
+            {
+                AttributePool pool = ChoiceGrowth.GetPool(Commando.master);
+                if (pool.ADPoints > 0 && pool.APPoints > 0) return (Base * (1f + pool.ADPercent), Base * (1f + pool.APPercent));
+                ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(Commando.master, Enumerable.Range(1, 3).Select(i => new UniquePickup(new PickupIndex(i))).ToArray());
+                int pick = Array.FindIndex(ChoiceExtensionApi.Open(reward, picker), t => t.EndsWith(pool.ADPoints == 0 ? "AD</color>" : "AP</color>"));
+                if (pick < 0) ChoiceExtensionApi.Close(reward); else ChoiceExtensionApi.Pick(reward, pick);
+            }
+            throw new InvalidOperationException("No AD and AP picks in 100 rewards.");
         }
 
         public void Dispose()

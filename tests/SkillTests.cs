@@ -17,26 +17,11 @@ namespace ADAPPrototype.Tests
 {
     public class SkillTests
     {
-        const float Base = 12f * 1.02f;
-        /// <summary>Picks chest candidates until the Commando has gained both AD and AP; returns the AD and AP values at level 3.</summary>
-        static (float ad, float ap) Grow(Host host)
-        {
-            var picker = new GameObject("Picker").AddComponent<PickupPickerController>();
-            for (int n = 0; n < 100; n++)
-            {
-                AttributePool pool = ChoiceGrowth.GetPool(host.Commando.master);
-                if (pool.ADPoints > 0 && pool.APPoints > 0) return (Base * (1f + pool.ADPercent), Base * (1f + pool.APPercent));
-                ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(host.Commando.master, Enumerable.Range(1, 3).Select(i => new UniquePickup(new PickupIndex(i))).ToArray());
-                int pick = Array.FindIndex(ChoiceExtensionApi.Open(reward, picker), t => t.EndsWith(pool.ADPoints == 0 ? "AD</color>" : "AP</color>"));
-                if (pick < 0) ChoiceExtensionApi.Close(reward); else ChoiceExtensionApi.Pick(reward, pick);
-            }
-            throw new InvalidOperationException("No AD and AP picks in 100 rewards.");
-        }
-
+        const float Base = Host.Base;
         static void Deals(Func<EntityState> state, Func<float, float, float> expected, int hits)
         {
             using var host = new Host();
-            var (ad, ap) = Grow(host);
+            var (ad, ap) = host.Grow();
             float[] dealt = host.Fire(state());
             Assert.Equal(hits, dealt.Length);
             Assert.All(dealt, d => Assert.Equal(expected(ad, ap), d, 3));
@@ -76,7 +61,7 @@ namespace ADAPPrototype.Tests
         public void BuildInfoAndTheDamageScaleFollowGrowth()
         {
             using var host = new Host();
-            var (ad, ap) = Grow(host);
+            var (ad, ap) = host.Grow();
             Assert.Equal(Base, BuildInfo.GetBaseDamage(host.Commando), 4);
             Assert.Equal(ad, BuildInfo.GetCoreStats(host.Commando).AD, 4);
             Assert.True(BuildInfo.TryGetCurrent(host.Commando, out float currentAD, out float currentAP));
