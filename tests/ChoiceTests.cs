@@ -11,8 +11,6 @@ namespace ADAPPrototype.Tests
 {
     public class ChoiceTests
     {
-        static UniquePickup[] Pickups(int count) => Enumerable.Range(1, count).Select(i => new UniquePickup(new PickupIndex(i))).ToArray();
-        static PickupPickerController Picker() => new GameObject("Picker").AddComponent<PickupPickerController>();
         static (bool ad, int percent) Roll(string text)
         {
             Match m = Regex.Match(text, @"^<color=#(F2A65A|66B5F5)>\+(\d+)% (AD|AP)</color>$");
@@ -28,8 +26,8 @@ namespace ADAPPrototype.Tests
         {
             using var host = new Host();
             CharacterMaster owner = host.Commando.master;
-            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(owner, Pickups(3));
-            PickupPickerController picker = Picker();
+            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(owner, Host.Pickups(3));
+            PickupPickerController picker = Host.Picker();
             string[] texts = ChoiceExtensionApi.Open(reward, picker);
             var rolls = texts.Select(Roll).ToArray();
             Assert.Equal(texts, ChoiceExtensionApi.Open(reward, picker));
@@ -54,8 +52,8 @@ namespace ADAPPrototype.Tests
         static void Refused(Func<ChoiceSnapshot, PickupPickerController> spoil, string warning, bool pickTwice = false)
         {
             using var host = new Host();
-            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(host.Commando.master, Pickups(3));
-            PickupPickerController picker = Picker();
+            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(host.Commando.master, Host.Pickups(3));
+            PickupPickerController picker = Host.Picker();
             ChoiceExtensionApi.Open(reward, picker);
             ChoiceExtensionApi.Pick(reward, 1, spoil(reward));
             AttributePool after = ChoiceGrowth.GetPool(host.Commando.master);
@@ -70,7 +68,7 @@ namespace ADAPPrototype.Tests
         public void RefusedEventsChangeNothingAndWarnOnce()
         {
             Refused(r => null, "Rejected duplicate/invalid success", pickTwice: true);
-            Refused(r => Picker(), "Rejected duplicate/invalid success");
+            Refused(r => Host.Picker(), "Rejected duplicate/invalid success");
             Refused(r => { r.Candidates[1].Available = false; return null; }, "Rejected TCC success with unavailable/mismatched candidate.");
             Refused(r => { r.OwnerNetId++; return null; }, "Rejected TCC reward owner mismatch/destroyed owner.");
             Refused(r => { r.RunNetId++; return null; }, "Rejected TCC callback outside current server run/owner.");
@@ -81,17 +79,15 @@ namespace ADAPPrototype.Tests
         {
             using var host = new Host();
             CharacterMaster owner = host.Commando.master;
-            ChoiceSnapshot cancelled = ChoiceExtensionApi.QueueReward(owner, Pickups(2));
-            PickupPickerController picker = Picker();
+            ChoiceSnapshot cancelled = ChoiceExtensionApi.QueueReward(owner, Host.Pickups(2));
+            PickupPickerController picker = Host.Picker();
             ChoiceExtensionApi.Open(cancelled, picker);
             ChoiceExtensionApi.Close(cancelled);
             Assert.All(ChoiceExtensionApi.Open(cancelled, picker), Assert.Null);
             ChoiceExtensionApi.Pick(cancelled, 0);
             Assert.Equal(0, ChoiceGrowth.GetPool(owner).ADPoints + ChoiceGrowth.GetPool(owner).APPoints);
 
-            ChoiceSnapshot picked = ChoiceExtensionApi.QueueReward(owner, Pickups(1));
-            ChoiceExtensionApi.Open(picked, picker);
-            ChoiceExtensionApi.Pick(picked, 0);
+            host.PickOne();
             Assert.NotEqual(0, ChoiceGrowth.GetPool(owner).ADPoints + ChoiceGrowth.GetPool(owner).APPoints);
             UnityEngine.Object.Destroy(Run.instance.gameObject);
             StandInGame.StartRun();

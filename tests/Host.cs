@@ -36,6 +36,16 @@ namespace ADAPPrototype.Tests
         }
 
         public string Log => log.ToString();
+        public static UniquePickup[] Pickups(int count) => Enumerable.Range(1, count).Select(i => new UniquePickup(new PickupIndex(i))).ToArray();
+        public static PickupPickerController Picker() => new GameObject("Picker").AddComponent<PickupPickerController>();
+
+        /// <summary>Queues a one-candidate reward for the Commando, opens it and picks it.</summary>
+        public void PickOne()
+        {
+            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(Commando.master, Pickups(1));
+            ChoiceExtensionApi.Open(reward, Picker());
+            ChoiceExtensionApi.Pick(reward, 0);
+        }
         public Plugin Adap => (Plugin)Plugins.Last();
 
         /// <summary>Runs the state on the Commando and returns the hits the target took.</summary>
@@ -50,12 +60,12 @@ namespace ADAPPrototype.Tests
         /// <summary>Picks chest candidates until the Commando has gained both AD and AP; returns the AD and AP values at level 3.</summary>
         public (float ad, float ap) Grow()
         {
-            var picker = new GameObject("Picker").AddComponent<PickupPickerController>();
+            var picker = Picker();
             for (int n = 0; n < 100; n++)
             {
                 AttributePool pool = ChoiceGrowth.GetPool(Commando.master);
                 if (pool.ADPoints > 0 && pool.APPoints > 0) return (Base * (1f + pool.ADPercent), Base * (1f + pool.APPercent));
-                ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(Commando.master, Enumerable.Range(1, 3).Select(i => new UniquePickup(new PickupIndex(i))).ToArray());
+                ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(Commando.master, Pickups(3));
                 int pick = Array.FindIndex(ChoiceExtensionApi.Open(reward, picker), t => t.EndsWith(pool.ADPoints == 0 ? "AD</color>" : "AP</color>"));
                 if (pick < 0) ChoiceExtensionApi.Close(reward); else ChoiceExtensionApi.Pick(reward, pick);
             }

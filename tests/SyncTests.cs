@@ -14,8 +14,6 @@ namespace ADAPPrototype.Tests
     public class SyncTests
     {
         const short Id = 18741;
-        static UniquePickup[] Pickups(int count) => Enumerable.Range(1, count).Select(i => new UniquePickup(new PickupIndex(i))).ToArray();
-        static PickupPickerController Picker() => new GameObject("Picker").AddComponent<PickupPickerController>();
         static NetworkClient StartClient() { var client = new NetworkClient(); NetworkManagerSystem.onStartClientGlobal(client); return client; }
         static GrowthSnapshotData[] Sent(NetworkClient client) => client.pending.Select(m => GrowthSnapshotData.Decode(new NetworkReader(m.Value).ReadBytesAndSize())).ToArray();
         static int Points(CharacterMaster owner) { AttributePool p = ChoiceGrowth.GetPool(owner); return p.ADPoints + p.APPoints; }
@@ -27,8 +25,8 @@ namespace ADAPPrototype.Tests
             using var host = new Host();
             NetworkClient client = StartClient();
             CharacterMaster owner = host.Commando.master;
-            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(owner, Pickups(3));
-            PickupPickerController picker = Picker();
+            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(owner, Host.Pickups(3));
+            PickupPickerController picker = Host.Picker();
             string[] texts = ChoiceExtensionApi.Open(reward, picker);
             NetworkServer.active = false;
             client.DeliverPending();
@@ -56,9 +54,7 @@ namespace ADAPPrototype.Tests
             Assert.Equal(2, client.pending.Count);
             RoR2Application.isInSinglePlayer = true;
             StandInLoop.Frame(2f); StandInLoop.Frame(2f);
-            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(host.Commando.master, Pickups(1));
-            ChoiceExtensionApi.Open(reward, Picker());
-            ChoiceExtensionApi.Pick(reward, 0);
+            host.PickOne();
             Assert.Equal(2, client.pending.Count);
         }
 
@@ -67,9 +63,7 @@ namespace ADAPPrototype.Tests
         {
             using var host = new Host();
             NetworkClient client = StartClient();
-            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(host.Commando.master, Pickups(1));
-            ChoiceExtensionApi.Open(reward, Picker());
-            ChoiceExtensionApi.Pick(reward, 0);
+            host.PickOne();
             byte[] payload = new NetworkReader(client.pending.Last().Value).ReadBytesAndSize();
             NetworkServer.active = false;
             client.DeliverPending();
@@ -96,9 +90,7 @@ namespace ADAPPrototype.Tests
         {
             using var host = new Host();
             NetworkClient client = StartClient();
-            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(host.Commando.master, Pickups(1));
-            ChoiceExtensionApi.Open(reward, Picker());
-            ChoiceExtensionApi.Pick(reward, 0);
+            host.PickOne();
             Assert.NotEqual(0, Points(host.Commando.master));
             NetworkManagerSystem.onStopServerGlobal();
             Assert.Equal(0, Points(host.Commando.master));
@@ -121,9 +113,7 @@ namespace ADAPPrototype.Tests
             Assert.Contains("message ID collision (18741); client sync disabled", host.Log);
             NetworkServer.handlers[Id] = foreign;
             NetworkManagerSystem.onStartServerGlobal();
-            ChoiceSnapshot reward = ChoiceExtensionApi.QueueReward(host.Commando.master, Pickups(1));
-            ChoiceExtensionApi.Open(reward, Picker());
-            ChoiceExtensionApi.Pick(reward, 0);
+            host.PickOne();
             Assert.Empty(free.pending);
             Assert.True(free.handlers.ContainsKey(Id));
             UnityEngine.Object.Destroy(host.Adap.gameObject);
