@@ -20,10 +20,9 @@ namespace EntityStates
     public class EntityStateMachine : MonoBehaviour
     {
         public CommonComponentCache commonComponents;
-        public EntityState state { get; private set; }
         void Awake() => commonComponents.characterBody = GetComponent<CharacterBody>();
         /// <summary>Puts the state on this machine and enters it.</summary>
-        public void SetState(EntityState newState) { state = newState; newState.outer = this; newState.OnEnter(); }
+        public void SetState(EntityState newState) { newState.outer = this; newState.OnEnter(); }
     }
 
     public class EntityState
@@ -47,7 +46,7 @@ namespace EntityStates
         public int bulletCount = 1;
         public override void OnEnter() { base.OnEnter(); GenerateBulletAttack(default(Ray)).Fire(); }
         public BulletAttack GenerateBulletAttack(Ray aimRay) => HookChain<On.EntityStates.GenericBulletBaseState.hook_GenerateBulletAttack>.Wrap<On.EntityStates.GenericBulletBaseState.orig_GenerateBulletAttack>(
-            (self, ray) => new BulletAttack { owner = self.characterBody.gameObject, damage = self.damageStat * self.damageCoefficient, bulletCount = self.bulletCount },
+            (self, ray) => new BulletAttack { damage = self.damageStat * self.damageCoefficient, bulletCount = self.bulletCount },
             (hook, orig) => (self, ray) => hook(orig, self, ray))(this, aimRay);
     }
 
@@ -57,7 +56,7 @@ namespace EntityStates
         public override void OnEnter()
         {
             base.OnEnter();
-            var info = new FireProjectileInfo { owner = characterBody.gameObject, damage = damageStat * damageCoefficient };
+            var info = new FireProjectileInfo { damage = damageStat * damageCoefficient };
             ModifyProjectileInfo(ref info);
             ProjectileManager.instance.FireProjectile(info);
         }
@@ -72,7 +71,7 @@ namespace EntityStates.Commando.CommandoWeapon
         public static float damageCoefficient = 1f;
         public override void OnEnter() { base.OnEnter(); FireBullet(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void FireBullet() => new BulletAttack { owner = characterBody.gameObject, damage = damageCoefficient * damageStat }.Fire();
+        void FireBullet() => new BulletAttack { damage = damageCoefficient * damageStat }.Fire();
     }
 
     public class FireBarrage : BaseState
@@ -86,7 +85,7 @@ namespace EntityStates.Commando.CommandoWeapon
             for (int i = 0; i < bulletCount; i++) FireBullet();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void FireBullet() => new BulletAttack { owner = characterBody.gameObject, damage = damageCoefficient * damageStat }.Fire();
+        void FireBullet() => new BulletAttack { damage = damageCoefficient * damageStat }.Fire();
     }
 
     public class FireFMJ : GenericProjectileBaseState
@@ -118,7 +117,7 @@ namespace EntityStates.Commando.CommandoWeapon
         void FireProjectile()
         {
             if (!isAuthority) return;
-            FireProjectileInfo info = new FireProjectileInfo { owner = characterBody.gameObject, projectilePrefab = projectilePrefab };
+            FireProjectileInfo info = new FireProjectileInfo { projectilePrefab = projectilePrefab };
             info.damage = damageStat * damageCoefficient;
             ProjectileManager.instance.FireProjectile(info);
         }
@@ -150,7 +149,7 @@ namespace EntityStates.GlobalSkills.LunarNeedle
         public override void OnEnter()
         {
             base.OnEnter();
-            var info = new FireProjectileInfo { owner = characterBody.gameObject, damage = damageStat * damageCoefficient };
+            var info = new FireProjectileInfo { damage = damageStat * damageCoefficient };
             ModifyProjectile(ref info);
             ProjectileManager.instance.FireProjectile(info);
         }
@@ -166,7 +165,6 @@ namespace EntityStates.GlobalSkills.LunarNeedle
         {
             base.OnEnter();
             FireProjectileInfo info = default(FireProjectileInfo);
-            info.owner = base.characterBody.gameObject;
             info.damage = base.characterBody.damage * damageCoefficient;
             ProjectileManager.instance.FireProjectile(info);
         }

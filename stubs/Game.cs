@@ -14,15 +14,15 @@ namespace RoR2
     public static class StandInGame
     {
         public static readonly Type[] CommandoSkills = { typeof(FirePistol2), typeof(FireFMJ), typeof(FireBarrage), typeof(FireShotgunBlast), typeof(ThrowGrenade), typeof(SabotageSpread) };
-        public static CharacterBody CommandoPrefab { get; private set; }
+        static CharacterBody commandoPrefab;
 
         /// <summary>Fills the catalogs (leaving out the skill states given) and raises RoR2Application.onLoad.</summary>
         public static void Load(params Type[] leaveOut)
         {
             var prefab = new GameObject("CommandoBody"); prefab.SetActive(false);
-            CommandoPrefab = prefab.AddComponent<CharacterBody>();
-            CommandoPrefab.baseNameToken = "COMMANDO_BODY_NAME"; CommandoPrefab.baseDamage = 12f; CommandoPrefab.levelDamage = 2.4f;
-            BodyCatalog.SetBodyPrefabs(CommandoPrefab);
+            commandoPrefab = prefab.AddComponent<CharacterBody>();
+            commandoPrefab.baseNameToken = "COMMANDO_BODY_NAME"; commandoPrefab.baseDamage = 12f; commandoPrefab.levelDamage = 2.4f;
+            BodyCatalog.SetBodyPrefabs(commandoPrefab);
             EntityStates.Commando.StickyGrenade.StickyGrenadeExplodeState.stickyPrefab = new GameObject("StickyGrenadeProjectile");
             SkillCatalog.SetSkillDefs(CommandoSkills.Except(leaveOut).Select(t => new SkillDef { activationState = new SerializableEntityStateType(t), skillDescriptionToken = Token(t) }).ToArray());
             Language.Add("en", CommandoSkills.ToDictionary(Token, t => "Native " + t.Name + " description."));
@@ -46,7 +46,7 @@ namespace RoR2
             var go = new GameObject("CommandoBody(Clone)");
             go.SetActive(false);
             var body = go.AddComponent<CharacterBody>();
-            body.baseNameToken = CommandoPrefab.baseNameToken; body.baseDamage = CommandoPrefab.baseDamage; body.levelDamage = CommandoPrefab.levelDamage; body.bodyIndex = CommandoPrefab.bodyIndex;
+            body.baseNameToken = commandoPrefab.baseNameToken; body.baseDamage = commandoPrefab.baseDamage; body.levelDamage = commandoPrefab.levelDamage; body.bodyIndex = commandoPrefab.bodyIndex;
             body.isPlayerControlled = playerControlled; body.level = level;
             go.AddComponent<TeamComponent>().teamIndex = team;
             go.AddComponent<HealthComponent>(); go.AddComponent<EntityStateMachine>();

@@ -60,7 +60,7 @@ namespace RoR2
 
     public class PickupPickerController : NetworkBehaviour
     {
-        public struct Option { public UniquePickup pickup; public bool available; }
+        public struct Option { public bool available; }
         public Option[] options;
         public UI.PickupPickerPanel panel;
         /// <summary>Shows the options: the picker's panel creates one button per option.</summary>
@@ -188,7 +188,6 @@ namespace RoR2
 
     public class BulletAttack
     {
-        public GameObject owner;
         public float damage;
         public int bulletCount = 1;
         public void Fire() { for (int i = 0; i < bulletCount; i++) HealthComponent.target?.hits.Add(damage); }
@@ -224,7 +223,7 @@ namespace RoR2.Projectile
 {
     public struct FireProjectileInfo
     {
-        public GameObject owner, projectilePrefab;
+        public GameObject projectilePrefab;
         public float damage;
     }
 

@@ -88,7 +88,7 @@ namespace ThreeChoiceChests
             bindings.RemoveAll(b => b.Picker == picker || b.Reward == reward);
             bindings.Add(binding);
             if (UnityEngine.Networking.NetworkServer.active) PickerBound?.Invoke(binding);
-            picker.SetOptions(reward.Candidates.Select(c => new PickupPickerController.Option { pickup = c.Pickup, available = c.Available }).ToArray());
+            picker.SetOptions(reward.Candidates.Select(c => new PickupPickerController.Option { available = c.Available }).ToArray());
             return reward.Candidates.Select(c => Describe(binding, c)).ToArray();
         }
 

@@ -28,7 +28,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -36,7 +35,6 @@ namespace UnityEngine
             Attach(transform);
             foreach (Type type in components) if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
-        public GameObject() : this("GameObject") { }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type) { Component c = (Component)Activator.CreateInstance(type, true); Attach(c); c.Start(); return c; }
         void Attach(Component c) { c.gameObject = this; components.Add(c); Component.live.Add(c); }
