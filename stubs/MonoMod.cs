@@ -77,7 +77,7 @@ namespace MonoMod.RuntimeDetour.HookGen
 
         internal static MethodDefinition Read(MethodBase method)
         {
-            ModuleDefinition module = ModuleDefinition.ReadModule(method.Module.Assembly.Location);
+            ModuleDefinition module = ModuleDefinition.ReadModule(method.Module.Assembly.Location, new ReaderParameters { InMemory = true });
             return (MethodDefinition)module.LookupToken(method.MetadataToken);
         }
 
@@ -130,6 +130,7 @@ namespace MonoMod.RuntimeDetour.HookGen
         static void Patch(MethodBase method, MethodDefinition definition)
         {
             harmony.Unpatch(method, HarmonyPatchType.Transpiler, harmony.Id);
+            bodies.Remove(method);
             if (definition == null) return;
             bodies[method] = definition;
             harmony.Patch(method, transpiler: new HarmonyMethod(typeof(HookEndpointManager).GetMethod(nameof(Transpiler), BindingFlags.NonPublic | BindingFlags.Static)));

@@ -71,7 +71,7 @@ namespace UnityEngine
             for (Type t = target.GetType(); t != null && t != typeof(Component); t = t.BaseType)
             {
                 MethodInfo m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m != null) { m.Invoke(target, null); return; }
+                if (m != null) { m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, null, null); return; }
             }
         }
     }
