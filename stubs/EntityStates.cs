@@ -137,7 +137,7 @@ namespace EntityStates.Commando.StickyGrenade
         /// <summary>The blank placeholder prefab of the sticky explosive, made by the content load.</summary>
         internal static GameObject stickyPrefab;
         /// <summary>An attack detonates the stuck explosive: it deals its projectile damage times the explosion coefficient.</summary>
-        internal static void Explode(float projectileDamage) => HealthComponent.target?.hits.Add(projectileDamage * damageCoefficient);
+        internal static void Explode(float projectileDamage) => HealthComponent.Hit(projectileDamage * damageCoefficient);
     }
 }
 
@@ -175,7 +175,7 @@ namespace EntityStates.GlobalSkills.LunarDetonator
 {
     public class Detonate : BaseState
     {
-        public class DetonationController { public float damageStat; public void Run() => HealthComponent.target?.hits.Add(damageStat); }
+        public class DetonationController { public float damageStat; public void Run() => HealthComponent.Hit(damageStat); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnEnter()
         {

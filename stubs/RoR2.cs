@@ -42,6 +42,8 @@ namespace RoR2
     public class HealthComponent : MonoBehaviour
     {
         public static HealthComponent target;
+        /// <summary>Deals the damage to the target, if there is one.</summary>
+        internal static void Hit(float damage) => target?.hits.Add(damage);
         public readonly List<float> hits = new List<float>();
         public CharacterBody body;
         void Awake() => body = GetComponent<CharacterBody>();
@@ -190,7 +192,7 @@ namespace RoR2
     {
         public float damage;
         public int bulletCount = 1;
-        public void Fire() { for (int i = 0; i < bulletCount; i++) HealthComponent.target?.hits.Add(damage); }
+        public void Fire() { for (int i = 0; i < bulletCount; i++) HealthComponent.Hit(damage); }
     }
 }
 
@@ -235,7 +237,7 @@ namespace RoR2.Projectile
         {
             if (fireProjectileInfo.projectilePrefab && fireProjectileInfo.projectilePrefab == EntityStates.Commando.StickyGrenade.StickyGrenadeExplodeState.stickyPrefab)
                 EntityStates.Commando.StickyGrenade.StickyGrenadeExplodeState.Explode(fireProjectileInfo.damage);
-            else HealthComponent.target?.hits.Add(fireProjectileInfo.damage);
+            else HealthComponent.Hit(fireProjectileInfo.damage);
         }
     }
 }

@@ -71,10 +71,9 @@ namespace ADAPPrototype.Tests
             Assert.Equal(currentAP, BuildInfo.GetCurrentAP(host.Commando));
             Assert.Equal(2f, Stats.ExistingDamageScale(host.Commando, 24.48f), 4);
             Assert.Equal(1f, Stats.ExistingDamageScale(StandInGame.Spawn(3f, playerControlled: false), 99f));
-            Assert.Equal(80, Regex.Matches(host.Log + FireMany(host), @"\[ADAP Skill\]").Count);
+            for (int i = 0; i < 20; i++) host.Fire(new FireBarrage());
+            Assert.Equal(80, Regex.Matches(host.Log, @"\[ADAP Skill\]").Count);
         }
-
-        static string FireMany(Host host) { for (int i = 0; i < 20; i++) host.Fire(new FireBarrage()); return host.Log; }
 
         [Fact]
         public void PublicDamageModels()
